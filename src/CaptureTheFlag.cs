@@ -153,9 +153,9 @@ namespace AIGame.Core
                 Debug.LogWarning($"[{gameObject.name}] Exception in FlagCaptured event: {ex.Message}");
             }
 
-            // The score is registered before a new zone is chosen, and each capture moves the flag
-            // to a fresh random zone, which may be the same one.
-            GameManager.Instance.RegisterFlagCapture(teamID);
+            // The score goes to the carrier's team, the rival of the flag's team, before a new zone
+            // is chosen; each capture moves the flag to a fresh random zone, which may be the same one.
+            GameManager.Instance.RegisterFlagCapture(teamID == Team.Red ? Team.Blue : Team.Red);
 
             switch (teamID)
             {
@@ -201,7 +201,7 @@ namespace AIGame.Core
                 : redFlag;
 
             // The enemy flag is only revealed once it has left its base (carried or dropped)
-            if (targetFlag != null && targetFlag.CurrentStatus != FlagStatus.AtBase)
+            if (targetFlag != null && targetFlag.CurrentStatus != Flag.FlagStatus.OnBase)
                 return targetFlag.transform.position; 
 
             return null;          // truly unknown

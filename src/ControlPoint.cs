@@ -1,5 +1,4 @@
 using AIGame.Core;
-using AIGame.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -621,7 +621,7 @@ namespace AIGame.Core
             {
                 // Skip if it's not 'major'
                 string lower = rb.gameObject.name.ToLower();
-                if (!allowedParts.Any(part => lower.Contains(part)))
+                if (!allowedParts.Any(part => lower.Contains(part.ToLower())))
                     continue;
 
                 float dist = Vector3.Distance(rb.worldCenterOfMass, point);

@@ -391,7 +391,7 @@ public class UIManager : MonoBehaviour
         }
     }
 
-    public (int blueSelection, int redSelection) GetTeamSelections()
+    public (int blue, int red) GetTeamSelections()
     {
         return (blueDropdown.value, redDropdown.value);
     }
