@@ -580,7 +580,7 @@ namespace UnityEngine
             for (var t = from.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                    if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0 || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
@@ -603,7 +603,7 @@ namespace UnityEngine
                     return copy;
             }
             var type = v.GetType();
-            if (type.IsClass && type.IsSerializable)
+            if (type.IsClass && (type.Attributes & TypeAttributes.Serializable) != 0)
             {
                 var copy = RuntimeHelpers.GetUninitializedObject(type);
                 CopyFields(v, copy, map);
