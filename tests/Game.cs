@@ -23,13 +23,14 @@ namespace AIGame.Tests
         public readonly List<string> Log = new List<string>();
         readonly string prefs = Path.Combine(Path.GetTempPath(), $"aigame-prefs-{Guid.NewGuid():N}.txt");
 
-        public Game(params (string key, float value)[] settings)
+        public Game(params (string key, object value)[] settings)
         {
             Host.PrintLog = false;
             Host.Logged = (type, line) => Log.Add(line);
             Host.PlayerPrefsPath = prefs;
             UnityEngine.Random.InitState(7);
-            foreach (var (key, value) in settings) PlayerPrefs.SetFloat(key, value);
+            foreach (var (key, value) in settings)
+                if (value is string text) PlayerPrefs.SetString(key, text); else PlayerPrefs.SetFloat(key, (float)value);
             Arena = Arena.Load();
             Host.Step(Dt);
         }
