@@ -305,7 +305,9 @@ namespace AIGame.Example
             var flag = go.AddComponent<Flag>();
             flag.TeamID = team;
             var canvas = MakeCanvas("FlagCanvas", go.transform).transform;
-            Set(flag, "img_progress", Img("Progress", canvas));
+            var progress = Img("Progress", canvas);
+            progress.fillAmount = 0.1f;   // the bar's empty end
+            Set(flag, "img_progress", progress);
             Set(flag, "img_progress_background", Img("ProgressBackground", canvas));
             flag.Colliders = new Collider[] { area, pole };
             return flag;

@@ -55,6 +55,19 @@ namespace AIGame.Tests
             agent.transform.rotation = Quaternion.LookRotation(facing);
         }
 
+        /// <summary>Throws the thrower's team ball at the target from one metre away.</summary>
+        public void HitWithBall(Component target, Agent thrower)
+        {
+            var prefab = thrower.MyDetectable.TeamID == AIGame.Core.Team.Red ? Arena.RedBall : Arena.BlueBall;
+            Vector3 from = target.transform.position + target.transform.forward * 1.2f + Vector3.up * 1.5f;
+            var ball = UnityEngine.Object.Instantiate(prefab, from, Quaternion.identity);
+            ball.GetComponent<Ball>().Parent = thrower.MyDetectable;
+            var body = ball.GetComponent<Rigidbody>();
+            body.useGravity = false;
+            body.linearVelocity = -target.transform.forward * 10f;
+            Run(0.3f);
+        }
+
         public static void Tap(KeyCode key)
         {
             Host.Press(key);
