@@ -62,9 +62,7 @@ namespace AIGame.Tests
             Vector3 from = target.transform.position + target.transform.forward * 1.2f + Vector3.up * 1.5f;
             var ball = UnityEngine.Object.Instantiate(prefab, from, Quaternion.identity);
             ball.GetComponent<Ball>().Parent = thrower.MyDetectable;
-            var body = ball.GetComponent<Rigidbody>();
-            body.useGravity = false;
-            body.linearVelocity = -target.transform.forward * 10f;
+            ball.GetComponent<Rigidbody>().linearVelocity = -target.transform.forward * 10f;
             Run(0.3f);
         }
 
