@@ -206,7 +206,7 @@ namespace UnityEngine
                 if (!c.Active || c.isTrigger || ((1 << c.gameObject.layer) & layerMask) == 0) continue;
                 Bounds b = c.bounds;
                 b.extents += Vector3.one * radius;
-                if (Inside(b, origin)) continue;
+                if (b.Contains(origin)) continue;
                 if (Slab(b, origin, dir, best, out float t, out Vector3 n) && (!found || t < best))
                 {
                     found = true;
