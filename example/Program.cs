@@ -74,9 +74,14 @@ ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:
                 float t = Time.time - start;
                 for (; next < timed.Count && timed[next].at <= t; next++) Do(arena, timed[next].action);
                 foreach (var (key, until) in held.ToArray())
-                    if (Time.time >= until) { Host.Release(key); held.Remove((key, until)); }
+                    if (Time.time >= until)
+                    {
+                        Host.Release(key);
+                        held.Remove((key, until));
+                        Console.WriteLine($"[{Time.time,8:F2}s] > release {key}");
+                    }
                 Host.Step(Dt);
-                if (t >= report) { Console.WriteLine(Hud(arena, true)); report += 30f; }
+                if (t >= report) { Console.WriteLine(Hud(arena, true)); Console.WriteLine("    " + View(arena)); report += 30f; }
             }
             Console.WriteLine(Hud(arena, false));
             return 0;
@@ -128,6 +133,23 @@ ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:
                     break;
                 default: throw new ArgumentException("unknown action " + action);
             }
+            Console.WriteLine($"[{Time.time,8:F2}s]   {View(arena)}");
+        }
+
+        /// <summary>What the screen shows besides the HUD: the camera, the dummies and the player.</summary>
+        public static string View(Arena arena)
+        {
+            var follow = arena.MainCamera.GetComponent<FollowCamera>();
+            string camera = follow.enabled && follow.target != null ? "camera follows " + follow.target.name : "camera flies free";
+            var dummies = BaseAI.All.OfType<Dummy>()
+                .Select(d => $"{d.MyDetectable.TeamID} dummy{(d.IsAlive ? "" : " (down)")} at {d.transform.position}");
+            var player = UnityEngine.Object.FindAnyObjectByType<Player>();
+            string you = player == null ? "" : $" | player {player.MyDetectable.TeamID} at {player.transform.position}{(player.IsAlive ? "" : " (down)")}" +
+                (arena.PowerBar.activeSelf ? $", power {arena.PowerFill.fillAmount:P0}" : "") +
+                string.Concat(Detectable.All.Select(d => d.GetComponent<Ball>()).Where(b => b != null && b.Parent == player.MyDetectable)
+                    .Select(b => $", its ball at {b.transform.position}{(b.Armed ? "" : " (landed)")}"));
+            string menu = arena.InGameMenu.gameObject.activeSelf ? " | in-game menu open" : "";
+            return camera + menu + (dummies.Any() ? " | " + string.Join(", ", dummies) : "") + you;
         }
 
         static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
