@@ -377,38 +377,33 @@ namespace AIGame.Example
             var tag = Make("NameTag", go.transform, new Vector3(0, 3.2f, 0), typeof(RectTransform));
             tag.AddComponent<TextMeshProUGUI>();
             tag.AddComponent<Billboard>();
-            Effects(go.transform);
-            var flagPoint = Make("FlagPoint", go.transform, new Vector3(0, 2f, -0.5f));
-            var stars = Stars(go.transform, out _);
-            var ragdoll = go.AddComponent<Ragdoll>();
-            Set(ragdoll, "mainColldier", body);
-            Set(ragdoll, "stars", stars);
-            var carrier = go.AddComponent<FlagCarrier>();
-            Set(carrier, "flagPoint", flagPoint.transform);
+            Body(go, body, 2f);
             if (dummy) go.AddComponent<Dummy>();
             return go;
         }
 
-        static void Effects(Transform parent)
+        // The particle effects, the ragdoll with its pelvis and stun stars, and the flag point.
+        static (Ragdoll, FlagCarrier) Body(GameObject go, Collider mainCollider, float flagHeight)
         {
             foreach (var effect in new[] { "Speed", "Poison" })
             {
-                var ps = Make(effect, parent);
+                var ps = Make(effect, go.transform);
                 ps.AddComponent<ParticleSystem>();
                 ps.SetActive(false);
             }
-        }
-
-        static GameObject Stars(Transform parent, out Transform pelvis)
-        {
-            var bone = Make("Pelvis", parent, new Vector3(0, 1f, 0));
-            bone.AddComponent<Rigidbody>();
-            Box<BoxCollider>(bone, Vector3.zero, new Vector3(0.5f, 0.5f, 0.5f), false);
-            pelvis = bone.transform;
-            var stars = Make("StunStars", parent, new Vector3(0, 2.5f, 0));
-            stars.AddComponent<StunStars>().followTarget = pelvis;
+            var pelvis = Make("Pelvis", go.transform, new Vector3(0, 1f, 0));
+            pelvis.AddComponent<Rigidbody>();
+            Box<BoxCollider>(pelvis, Vector3.zero, new Vector3(0.5f, 0.5f, 0.5f), false);
+            var stars = Make("StunStars", go.transform, new Vector3(0, 2.5f, 0));
+            stars.AddComponent<StunStars>().followTarget = pelvis.transform;
             stars.SetActive(false);
-            return stars;
+            var ragdoll = go.AddComponent<Ragdoll>();
+            Set(ragdoll, "mainColldier", mainCollider);
+            Set(ragdoll, "stars", stars);
+            var flagPoint = Make("FlagPoint", go.transform, new Vector3(0, flagHeight, -0.5f));
+            var carrier = go.AddComponent<FlagCarrier>();
+            Set(carrier, "flagPoint", flagPoint.transform);
+            return (ragdoll, carrier);
         }
 
         static GameObject Player(Team team)
@@ -432,14 +427,7 @@ namespace AIGame.Example
             var throwPoint = Make("ThrowPoint", go.transform, new Vector3(0.4f, 1.6f, 0.8f));
             var cape = Make("Cape", go.transform, new Vector3(0, 1.5f, -0.3f));
             cape.SetActive(false);
-            var flagPoint = Make("FlagPoint", go.transform, new Vector3(0, 1.5f, -0.5f));
-            Effects(go.transform);
-            var stars = Stars(go.transform, out _);
-            var ragdoll = go.AddComponent<Ragdoll>();
-            Set(ragdoll, "mainColldier", body);
-            Set(ragdoll, "stars", stars);
-            var carrier = go.AddComponent<FlagCarrier>();
-            Set(carrier, "flagPoint", flagPoint.transform);
+            var (ragdoll, carrier) = Body(go, body, 1.5f);
             var player = go.AddComponent<Player>();
             Set(player, "ballPrefab", team == Team.Red ? Resources.Load<GameObject>("Prefabs/Prefab_Ball_Red") : Resources.Load<GameObject>("Prefabs/Prefab_Ball_Blue"));
             Set(player, "ballObject", ball);
