@@ -24,15 +24,12 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public float speed = 3.5f;
-        public float stoppingDistance;
         public bool updateRotation = true;
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 destination { get; private set; }
         public bool hasPath { get; private set; }
-        public bool pathPending => false;
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
-        public float remainingDistance => hasPath ? Flat(destination - transform.position).magnitude : 0f;
 
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
 
@@ -62,7 +59,7 @@ namespace UnityEngine.AI
             if (!hasPath || isStopped) { if (isStopped) velocity = Vector3.zero; return; }
             Vector3 to = Flat(destination - transform.position);
             float dist = to.magnitude;
-            if (dist <= Mathf.Max(stoppingDistance, 0.05f)) { hasPath = false; velocity = Vector3.zero; return; }
+            if (dist <= 0.05f) { hasPath = false; velocity = Vector3.zero; return; }
             float step = Mathf.Min(speed * dt, dist);
             Vector3 dir = to / dist;
             transform.position += dir * step;

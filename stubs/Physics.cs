@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
     public abstract class Collider : Component
     {
@@ -74,7 +73,7 @@ namespace UnityEngine
         internal override Bounds LocalBox() => new Bounds(center, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));
 
         // Moves the body, then rests it on the highest solid box below that it can step onto.
-        public CollisionFlags Move(Vector3 motion)
+        public void Move(Vector3 motion)
         {
             float oldBottom = bounds.min.y;
             transform.position += motion;
@@ -91,7 +90,6 @@ namespace UnityEngine
             }
             isGrounded = ground.HasValue;
             if (ground.HasValue) transform.position += Vector3.up * (ground.Value - b.min.y);
-            return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
     }
 
@@ -104,8 +102,6 @@ namespace UnityEngine
         public Vector3 angularVelocity;
         public Vector3 centerOfMass;
         public CollisionDetectionMode collisionDetectionMode;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -122,7 +118,6 @@ namespace UnityEngine
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => angularVelocity += torque;
         public void WakeUp() { }
-        public void Sleep() { linearVelocity = Vector3.zero; }
         internal override void OnRegister() => Physics.bodies.Add(this);
         internal override void OnUnregister() => Physics.bodies.Remove(this);
     }
@@ -140,7 +135,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Vector2 textureCoord;
         public Collider collider { get; internal set; }
@@ -150,7 +145,7 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        public Vector3 point, normal;
+        public Vector3 point;
     }
 
     public class Collision
@@ -211,7 +206,7 @@ namespace UnityEngine
                 {
                     found = true;
                     best = t;
-                    hit = new RaycastHit { point = origin + dir * t, normal = n, distance = t, collider = c };
+                    hit = new RaycastHit { point = origin + dir * t, distance = t, collider = c };
                     if (c is MeshCollider)
                     {
                         Bounds mb = c.bounds;
@@ -351,8 +346,8 @@ namespace UnityEngine
                     Vector3 point = (Vector3.Max(ab.min, bb.min) + Vector3.Min(ab.max, bb.max)) * 0.5f;
                     messages.Add(() =>
                     {
-                        Engine.Send(kv.Key.Item1, "OnCollisionEnter", Contact(b, point, (ab.center - bb.center).normalized));
-                        Engine.Send(kv.Key.Item2, "OnCollisionEnter", Contact(a, point, (bb.center - ab.center).normalized));
+                        Engine.Send(kv.Key.Item1, "OnCollisionEnter", Contact(b, point));
+                        Engine.Send(kv.Key.Item2, "OnCollisionEnter", Contact(a, point));
                     });
                 }
             triggers = nowTriggers;
@@ -360,11 +355,11 @@ namespace UnityEngine
             foreach (var m in messages) m();
         }
 
-        static Collision Contact(Collider other, Vector3 point, Vector3 normal) => new Collision
+        static Collision Contact(Collider other, Vector3 point) => new Collision
         {
             collider = other,
             rigidbody = other.attachedRigidbody,
-            contacts = new[] { new ContactPoint { point = point, normal = normal } }
+            contacts = new[] { new ContactPoint { point = point } }
         };
     }
 }

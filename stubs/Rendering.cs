@@ -39,9 +39,8 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) =>
+        Color GetPixel(int x, int y) =>
             pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void Apply() { }
         public Color GetPixelBilinear(float u, float v)
         {
             float x = u * width - 0.5f, y = v * height - 0.5f;
@@ -68,18 +67,14 @@ namespace UnityEngine
             mainTexture = source.mainTexture;
             foreach (var kv in source.properties) properties[kv.Key] = kv.Value;
         }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetColor(string name, Color c) => properties[name] = c;
-        public Color GetColor(string name) => properties.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public void SetFloat(string name, float f) => properties[name] = f;
     }
 
     public class MaterialPropertyBlock
     {
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
     }
 
     public class Renderer : Component
@@ -125,9 +120,8 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public void Play() { }
+        public void Stop() { }
     }
 
     public class StateMachineBehaviour : ScriptableObject
@@ -140,7 +134,6 @@ namespace UnityEngine
     {
         internal string name;
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
         public bool IsName(string n) => name != null && name == n;
     }
 
@@ -166,17 +159,13 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => floats[name] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetBool(string name, bool value) => bools[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
         public void SetTrigger(string name) => triggers.Add(name);
-        public void ResetTrigger(string name) => triggers.Remove(name);
         public void SetLayerWeight(int layer, float weight) => layerWeights[layer] = weight;
-        public float GetLayerWeight(int layer) => layerWeights.TryGetValue(layer, out var w) ? w : 0f;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => Info();
         AnimatorStateInfo Info() => current == null ? default :
-            new AnimatorStateInfo { name = current.name, length = current.length, normalizedTime = elapsed / Math.Max(current.length, 1e-4f) };
+            new AnimatorStateInfo { name = current.name, normalizedTime = elapsed / Math.Max(current.length, 1e-4f) };
 
         void Enter(AnimatorState s)
         {
@@ -207,7 +196,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
 
         public static Camera main
         {

@@ -28,15 +28,11 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool GetMouseButton(int b) => held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => down.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
 
-        static KeyCode Button(string name) => name == "Jump" ? KeyCode.Space : name == "Fire1" ? KeyCode.Mouse0 : KeyCode.None;
-        public static bool GetButton(string name) => GetKey(Button(name));
-        public static bool GetButtonDown(string name) => GetKeyDown(Button(name));
-        public static bool GetButtonUp(string name) => GetKeyUp(Button(name));
+        public static bool GetButtonDown(string name) => name == "Jump" && GetKeyDown(KeyCode.Space);
 
         // The axes come from WASD and the arrow keys.
         public static float GetAxisRaw(string axis)
@@ -47,10 +43,9 @@ namespace UnityEngine
             if (axis == "Vertical") return Pair(KeyCode.S, KeyCode.DownArrow, KeyCode.W, KeyCode.UpArrow);
             return 0f;
         }
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -66,7 +61,7 @@ namespace UnityEngine
         public static void Log(object message) => Write(LogType.Log, Stamp("", message));
         public static void LogWarning(object message) => Write(LogType.Warning, Stamp(" WARNING", message));
         public static void LogError(object message) => Write(LogType.Error, Stamp(" ERROR", message));
-        public static void LogException(Exception e) => Write(LogType.Exception, Stamp(" EXCEPTION", $"{e.GetType().Name}: {e.Message}\n{e.StackTrace}"));
+        public static void LogException(Exception e) => Write(LogType.Exception, Stamp(" EXCEPTION", $"{e.GetType().Name}: {e.Message}"));
         public static void DrawLine(Vector3 a, Vector3 b, Color c, float duration = 0f) { }
         public static void DrawRay(Vector3 a, Vector3 d, Color c, float duration = 0f) { }
     }
@@ -102,8 +97,6 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
         public static float GetFloat(string key, float defaultValue = 0f) =>
             Values.TryGetValue(key, out var v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteAll() => Values.Clear();
 
         public static void Save()
         {
