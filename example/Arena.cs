@@ -294,6 +294,7 @@ namespace AIGame.Example
         static Flag MakeFlag(string name, Team team, Vector3 position)
         {
             var go = Make(name, null, position);
+            go.tag = "Capturable";   // agents tell it of their knockout, as they tell the control point
             go.AddComponent<Rigidbody>().isKinematic = true;
             var area = Box<BoxCollider>(go, new Vector3(0, 1.5f, 0), new Vector3(2, 3, 2), true);
             var poleObject = Make("Pole", go.transform);
