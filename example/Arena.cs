@@ -393,7 +393,7 @@ namespace AIGame.Example
                 ps.SetActive(false);
             }
             var pelvis = Make("Pelvis", go.transform, new Vector3(0, 1f, 0));
-            pelvis.AddComponent<Rigidbody>();
+            pelvis.AddComponent<Rigidbody>().mass = 10f;
             Box<BoxCollider>(pelvis, Vector3.zero, new Vector3(0.5f, 0.5f, 0.5f), false);
             var stars = Make("StunStars", go.transform, new Vector3(0, 2.5f, 0));
             stars.AddComponent<StunStars>().followTarget = pelvis.transform;

@@ -222,10 +222,11 @@ namespace UnityEngine
         static bool Inside(Bounds b, Vector3 p) =>
             p.x > b.min.x && p.x < b.max.x && p.y > b.min.y && p.y < b.max.y && p.z > b.min.z && p.z < b.max.z;
 
-        // Where a ray from o along d first enters the box, within maxT.
+        // Where a ray from o along d first enters the box, within maxT. A ray that starts on a face
+        // hits it at once only when it heads into the box.
         static bool Slab(Bounds b, Vector3 o, Vector3 d, float maxT, out float tEnter, out Vector3 normal)
         {
-            tEnter = 0f; normal = Vector3.zero;
+            tEnter = float.NegativeInfinity; normal = Vector3.zero;
             float tExit = maxT;
             Vector3 lo = b.min, hi = b.max;
             for (int i = 0; i < 3; i++)
@@ -240,7 +241,12 @@ namespace UnityEngine
                 if (t1 > t2) { (t1, t2) = (t2, t1); sign = 1f; }
                 if (t1 > tEnter) { tEnter = t1; normal = Vector3.zero; normal[i] = sign; }
                 if (t2 < tExit) tExit = t2;
-                if (tEnter > tExit) return false;
+            }
+            if (tEnter > tExit || tExit < 0f) return false;
+            if (tEnter < 0f)
+            {
+                if (Vector3.Dot(d, normal) >= 0f) return false;
+                tEnter = 0f;
             }
             return true;
         }

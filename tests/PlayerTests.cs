@@ -148,6 +148,7 @@ namespace AIGame.Tests
             game.HitWithBall(player, blue);
             Assert.False(player.IsAlive);
             Assert.False(pelvis.isKinematic);
+            Assert.True(pelvis.transform.position.z < player.transform.position.z - 0.1f);   // pushed away from the ball
             Assert.Equal(1, game.Manager.KnockoutCounts[Team.Blue]);
             Game.Run(10f);
             Assert.True(player.IsAlive);
