@@ -44,6 +44,13 @@ namespace AIGame.Tests
             Host.Step(Dt);
         }
 
+        /// <summary>Starts one puppet a side and hands back both.</summary>
+        public (PuppetAI red, PuppetAI blue) Duel()
+        {
+            Start("Puppet", "Puppet", 1);
+            return (Team<PuppetAI>(AIGame.Core.Team.Red)[0], Team<PuppetAI>(AIGame.Core.Team.Blue)[0]);
+        }
+
         public T[] Team<T>(Team team) where T : BaseAI =>
             BaseAI.All.OfType<T>().Where(a => a.MyDetectable.TeamID == team).OrderBy(a => a.AgentID).ToArray();
 

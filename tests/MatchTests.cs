@@ -28,9 +28,7 @@ namespace AIGame.Tests
         public void AnAgentSeesAnEnemyInItsConeButNotBehindAWallOrBehindItself()
         {
             using var game = new Game();
-            game.Start("Puppet", "Puppet", 1);
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
+            var (red, blue) = game.Duel();
 
             Game.Place(red, new Vector3(0, 0, -35), Vector3.forward);
             Game.Place(blue, new Vector3(0, 0, -15), Vector3.forward);   // the wall stands at z = -25
@@ -78,9 +76,7 @@ namespace AIGame.Tests
         public void AThrownBallKnocksTheEnemyOutAndItRespawnsTenSecondsLaterInItsSpawnArea()
         {
             using var game = new Game();
-            game.Start("Puppet", "Puppet", 1);
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
+            var (red, blue) = game.Duel();
             Game.Place(red, new Vector3(0, 0, 10), Vector3.forward);
             Game.Place(blue, new Vector3(0, 0, 22), Vector3.back);
             Game.Run(1f);

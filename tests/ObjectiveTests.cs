@@ -17,9 +17,8 @@ namespace AIGame.Tests
         public void ARivalTakesTheFlagAndScoresForItsOwnTeamInItsOwnZone()
         {
             using var game = new Game(("UnlockTime", 1f), ("ControlTime", 100f));
-            game.Start("Puppet", "Puppet", 1);
+            var (red, _) = game.Duel();
             var arena = game.Arena;
-            var red = game.Team<PuppetAI>(Team.Red)[0];
             Assert.False(arena.BlueFlag.gameObject.activeSelf);
             Game.Run(1.1f);
             Assert.True(arena.BlueFlag.gameObject.activeSelf);
@@ -52,10 +51,8 @@ namespace AIGame.Tests
         public void AKnockedOutCarrierDropsTheFlagAndItsOwnerReturnsIt()
         {
             using var game = new Game(("UnlockTime", 1f));
-            game.Start("Puppet", "Puppet", 1);
+            var (red, blue) = game.Duel();
             var arena = game.Arena;
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
             Game.Run(1.1f);
             Vector3 home = arena.BlueFlag.transform.position;
             Game.Place(red, home + new Vector3(0, 0, -10), Vector3.forward);
@@ -97,7 +94,7 @@ namespace AIGame.Tests
         public void TheTimerCountsDownRedInTheLastMinuteThenATieGoesToSuddenDeathAndTheNextKnockoutWins()
         {
             using var game = new Game(("UnlockTime", 500f), ("MatchTimeLimit", 64f));
-            game.Start("Puppet", "Puppet", 1);
+            var (red, blue) = game.Duel();
             var arena = game.Arena;
             Game.Run(2f);
             Assert.Equal("01:01", arena.Timer.text);
@@ -113,8 +110,6 @@ namespace AIGame.Tests
             Assert.True(arena.SuddenDeath.gameObject.activeSelf);
             Assert.Equal("SUDDEN DEATH!", arena.SuddenDeath.text);
 
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
             Game.Place(red, new Vector3(-10, 0, 0), Vector3.forward);
             game.HitWithBall(red, blue);
             Assert.False(game.Manager.GameStarted);
@@ -183,9 +178,7 @@ namespace AIGame.Tests
         public void ABuffEndsAtAKnockout()
         {
             using var game = new Game(("UnlockTime", 500f));
-            game.Start("Puppet", "Puppet", 1);
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
+            var (red, blue) = game.Duel();
             var mushroom = game.Manager.PowerUps.Values.First();
             Game.Place(red, mushroom.transform.position, Vector3.forward);
             Assert.True(red.Consume(mushroom.PowerUpID));

@@ -33,9 +33,7 @@ namespace AIGame.Tests
         public void ThrowBallAtRefusesAStaleSnapshotAndReloadTimeFollowsTheStat()
         {
             using var game = new Game(("UnlockTime", 500f));
-            game.Start("Puppet", "Puppet", 1);
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
+            var (red, blue) = game.Duel();
             Game.Place(red, new Vector3(0, 0, 10), Vector3.forward);
             Game.Place(blue, new Vector3(40, 0, 20), Vector3.back);
             Game.Run(0.6f);
@@ -65,10 +63,8 @@ namespace AIGame.Tests
         public void ARivalFlipsTheHeldPointALeavingRivalDepletesAndAContestedFinishGoesToOvertime()
         {
             using var game = new Game(("UnlockTime", 0.5f), ("ControlTime", 8f));
-            game.Start("Puppet", "Puppet", 1);
+            var (red, blue) = game.Duel();
             var cp = game.Arena.ControlPoint;
-            var red = game.Team<PuppetAI>(Team.Red)[0];
-            var blue = game.Team<PuppetAI>(Team.Blue)[0];
             Vector3 away = new Vector3(0, 0, 20);
             Game.Place(blue, away, Vector3.forward);
             Game.Place(red, Vector3.zero, Vector3.forward);

@@ -62,8 +62,7 @@ namespace AIGame.Tests
         public void TheVisionConeIsAFanClippedByWallsShownPerTheToggleAndHiddenOnAKnockout()
         {
             using var game = new Game(("UnlockTime", 500f));
-            game.Start("Puppet", "Puppet", 1);
-            var ai = game.Team<PuppetAI>(Team.Red)[0];
+            var (ai, blue) = game.Duel();
             var cone = ai.transform.Find("VisionCone");
             Game.Place(ai, new Vector3(0, 0, -35), Vector3.forward);   // the wall is 10 m ahead
             Game.Run(0.1f);
@@ -80,7 +79,7 @@ namespace AIGame.Tests
             game.Arena.UIManager.ToggleVisionCones();
             Assert.True(cone.gameObject.activeSelf);
 
-            game.HitWithBall(ai, game.Team<PuppetAI>(Team.Blue)[0]);
+            game.HitWithBall(ai, blue);
             Assert.False(cone.gameObject.activeSelf);
         }
 
@@ -88,15 +87,14 @@ namespace AIGame.Tests
         public void AKnockoutTurnsOnTheRagdollAndStunStarsAndARespawnTurnsThemOff()
         {
             using var game = new Game(("UnlockTime", 500f));
-            game.Start("Puppet", "Puppet", 1);
-            var ai = game.Team<PuppetAI>(Team.Red)[0];
+            var (ai, blue) = game.Duel();
             var pelvis = ai.transform.Find("Pelvis");
             var stars = ai.transform.Find("StunStars");
             var body = ai.GetComponent<CapsuleCollider>();
             Game.Place(ai, new Vector3(0, 0, -10), Vector3.forward);
             Assert.True(pelvis.GetComponent<Rigidbody>().isKinematic);
 
-            game.HitWithBall(ai, game.Team<PuppetAI>(Team.Blue)[0]);
+            game.HitWithBall(ai, blue);
             Assert.False(pelvis.GetComponent<Rigidbody>().isKinematic);
             Assert.False(body.enabled);
             Assert.True(stars.gameObject.activeSelf);
