@@ -251,8 +251,8 @@ namespace UnityEngine
             return true;
         }
 
-        static bool Dynamic(Collider c) =>
-            c.attachedRigidbody != null || c.GetComponentInParent<CharacterController>() != null ||
+        static bool Dynamic(Collider c, Rigidbody rb) =>
+            rb != null || c.GetComponentInParent<CharacterController>() != null ||
             c.GetComponentInParent<AI.NavMeshAgent>() != null;
 
         internal static void Step(float dt)
@@ -307,15 +307,17 @@ namespace UnityEngine
         // that is switched off or destroyed leaves its pairs without an exit message.
         static void Touch()
         {
-            var active = new List<(Collider c, Bounds b, bool dyn)>();
-            foreach (var c in colliders) if (c.Active) active.Add((c, c.bounds, Dynamic(c)));
+            // Each collider's box, body and whether it moves, found once a frame.
+            var active = new List<(Collider c, Bounds b, Rigidbody rb, bool dyn)>();
+            foreach (var c in colliders)
+                if (c.Active) { var rb = c.attachedRigidbody; active.Add((c, c.bounds, rb, Dynamic(c, rb))); }
             var nowTriggers = new HashSet<(Collider, Collider)>();
             var nowContacts = new Dictionary<(GameObject, GameObject), (Collider, Collider)>();
             for (int i = 0; i < active.Count; i++)
                 for (int j = i + 1; j < active.Count; j++)
                 {
-                    var (a, ab, ad) = active[i];
-                    var (b, bb, bd) = active[j];
+                    var (a, ab, ra, ad) = active[i];
+                    var (b, bb, rbb, bd) = active[j];
                     if (!ad && !bd) continue;
                     if (a.transform.root == b.transform.root || Ignored(a, b)) continue;
                     if (a.isTrigger || b.isTrigger)
@@ -323,7 +325,6 @@ namespace UnityEngine
                         if (ab.Intersects(bb)) nowTriggers.Add(a.id < b.id ? (a, b) : (b, a));
                         continue;
                     }
-                    var ra = a.attachedRigidbody; var rbb = b.attachedRigidbody;
                     if ((ra == null || ra.isKinematic) && (rbb == null || rbb.isKinematic)) continue;
                     ab.extents += Vector3.one * 0.01f;
                     if (!ab.Intersects(bb)) continue;
