@@ -1,6 +1,6 @@
 // Stand-in for Unity: the host calls that Unity's editor and player would make, for the example and
-// the tests alone: load a scene, mark a prefab, register a resource, feed input, step a frame,
-// unload everything. Not Unity's code.
+// the tests alone: load a scene, mark a prefab, register a resource, feed keys and the mouse, step a
+// frame, unload everything. Not Unity's code.
 using System;
 using System.Collections.Generic;
 using UnityEngine.AI;
@@ -55,6 +55,13 @@ namespace UnityEngine
             if (Input.held.Remove(key)) Input.up.Add(key);
         }
 
+        /// <summary>The mouse moves by this much during the next frame.</summary>
+        public static void MoveMouse(float dx, float dy)
+        {
+            Input.mouseX += dx;
+            Input.mouseY += dy;
+        }
+
         /// <summary>One frame: Start, physics, Update, navigation, animation, coroutines, LateUpdate, Destroy.</summary>
         public static void Step(float deltaTime)
         {
@@ -88,6 +95,7 @@ namespace UnityEngine
 
             Input.down.Clear();
             Input.up.Clear();
+            Input.mouseX = Input.mouseY = 0f;
         }
 
         static bool Running(MonoBehaviour mb) =>
@@ -110,6 +118,7 @@ namespace UnityEngine
             Engine.frameCount = 0;
             Engine.deltaTime = 0;
             Input.held.Clear(); Input.down.Clear(); Input.up.Clear();
+            Input.mouseX = Input.mouseY = 0f;
             Resources.registry.Clear();
             Physics.Reset();
             Cursor.visible = true;

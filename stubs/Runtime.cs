@@ -21,10 +21,11 @@ namespace UnityEngine
         Mouse0, Mouse1, Mouse2
     }
 
-    /// <summary>Fed by the host (Host.Press, Host.Release); read by the game during the next frame.</summary>
+    /// <summary>Fed by the host (Host.Press, Host.Release, Host.MoveMouse); read by the game during the next frame.</summary>
     public static class Input
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static float mouseX, mouseY;
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
@@ -34,13 +35,15 @@ namespace UnityEngine
 
         public static bool GetButtonDown(string name) => name == "Jump" && GetKeyDown(KeyCode.Space);
 
-        // The axes come from WASD and the arrow keys.
+        // The axes come from WASD and the arrow keys; "Mouse X" and "Mouse Y" are this frame's mouse movement.
         public static float GetAxisRaw(string axis)
         {
             float Pair(KeyCode neg, KeyCode neg2, KeyCode pos, KeyCode pos2) =>
                 (held.Contains(pos) || held.Contains(pos2) ? 1f : 0f) - (held.Contains(neg) || held.Contains(neg2) ? 1f : 0f);
             if (axis == "Horizontal") return Pair(KeyCode.A, KeyCode.LeftArrow, KeyCode.D, KeyCode.RightArrow);
             if (axis == "Vertical") return Pair(KeyCode.S, KeyCode.DownArrow, KeyCode.W, KeyCode.UpArrow);
+            if (axis == "Mouse X") return mouseX;
+            if (axis == "Mouse Y") return mouseY;
             return 0f;
         }
     }

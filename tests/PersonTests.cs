@@ -53,7 +53,7 @@ namespace AIGame.Tests
         }
 
         [Fact]
-        public void EscapeOpensAndClosesTheInGameMenuAndKeybindsShowOnTheirOwn()
+        public void EscapeOpensAndClosesTheInGameMenuWhichFreesTheMouseAndKeybindsShowOnTheirOwn()
         {
             using var game = new Game();
             game.Start("NONE", "NONE", 1);
@@ -66,6 +66,10 @@ namespace AIGame.Tests
             Assert.True(game.Manager.MenuOpen);
             Assert.True(Cursor.visible);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Vector3 look = arena.MainCamera.transform.forward;
+            Host.MoveMouse(45f, 0f);                   // the freed cursor doesn't turn the camera
+            Host.Step(Game.Dt);
+            Assert.Equal(look, arena.MainCamera.transform.forward);
 
             arena.UIManager.ShowKeybindsMenu();
             Assert.True(arena.KeybindsMenu.gameObject.activeSelf);
@@ -117,11 +121,14 @@ namespace AIGame.Tests
                 .First(f => f.transform.Find("Name").GetComponent<TMP_Text>().text == agent.MyName).GetComponent<RectTransform>();
 
         [Fact]
-        public void ODropsARedDummyWhereTheCameraLooksFacingItAndAKnockedOutDummyIsRemoved()
+        public void TheMouseTurnsTheFreeCameraThenODropsARedDummyWhereItLooksAndAKnockedOutDummyIsRemoved()
         {
             using var game = new Game(("UnlockTime", 500f));
             game.Start("NONE", "Puppet", 1);
             var camera = game.Arena.MainCamera.transform;
+            Host.MoveMouse(45f, 0f);                   // a quarter turn to the right
+            Host.Step(Game.Dt);
+            Assert.True(camera.forward.x > 0.8f);
             Assert.True(Physics.Raycast(camera.position, camera.forward, out var look, 200f, 1 << Arena.GroundLayer));
 
             Game.Tap(KeyCode.O);

@@ -19,7 +19,7 @@ namespace AIGame.Tests
         }
 
         [Fact]
-        public void APlayerSpawnsAtTheCameraIsFollowedWalksAndThrowsABallAtTheAimPoint()
+        public void APlayerSpawnsAtTheCameraIsFollowedTurnsWithTheMouseWalksAndThrowsABallAtTheAimPoint()
         {
             using var game = new Game(("UnlockTime", 500f));
             game.Start("NONE", "NONE", 1);
@@ -33,17 +33,20 @@ namespace AIGame.Tests
             Game.Run(3f);
             Assert.Equal(0f, player.transform.position.y, 2);
 
+            Host.MoveMouse(45f, 0f);                   // a quarter turn to the right
+            Host.Step(Game.Dt);
             Vector3 start = player.transform.position;
             Host.Press(KeyCode.W);
             Game.Run(1f);
             Host.Release(KeyCode.W);
-            Assert.InRange(player.transform.position.z - start.z, 5.5f, 6.5f);
+            Assert.InRange(player.transform.position.x - start.x, 5.5f, 6.5f);
             Host.Press(KeyCode.LeftShift);
             Host.Press(KeyCode.W);
             Game.Run(1f);
             Host.Release(KeyCode.W);
             Host.Release(KeyCode.LeftShift);
-            Assert.InRange(player.transform.position.z - start.z, 17f, 19f);
+            Assert.InRange(player.transform.position.x - start.x, 17f, 19f);
+            Assert.Equal(start.z, player.transform.position.z, 1);
 
             Host.Press(KeyCode.Mouse0);
             Game.Run(2f);
@@ -58,7 +61,8 @@ namespace AIGame.Tests
             Assert.Equal(10f, ball.GetComponent<Rigidbody>().linearVelocity.magnitude, 0);
             Game.Run(3f);
             Assert.False(ball.Armed);
-            Assert.True(ball.transform.position.z > player.transform.position.z);
+            Assert.True(ball.transform.position.x > player.transform.position.x + 3f);
+            Assert.Equal(player.transform.position.z, ball.transform.position.z, 0);
         }
 
         [Fact]
@@ -95,6 +99,12 @@ namespace AIGame.Tests
             Game.Run(1f);
             Host.Release(KeyCode.W);
             Assert.InRange(player.transform.position.z - start.z, 3.5f, 4.5f);   // swimming speed
+            start = player.transform.position;
+            Host.Press(KeyCode.S);
+            Game.Run(1f);
+            Host.Release(KeyCode.S);
+            Assert.InRange(player.transform.position.z - start.z, -4.5f, -3.5f);  // straight back, no spinning
+            Assert.Equal(start.x, player.transform.position.x, 1);
         }
 
         [Fact]
