@@ -237,12 +237,14 @@ namespace AIGame.Example
             var frame = go.AddComponent<CharacterFrame>();
             Set(frame, "rectTranform", (RectTransform)go.transform);
             Set(frame, "background", Img("Background", go.transform));
-            Set(frame, "portrait", Img("Portrait", go.transform));
+            var portrait = Img("Portrait", go.transform);
+            Set(frame, "portrait", portrait);
             Set(frame, "txtName", Text("Name", go.transform));
             var faces = new Sprite[5];
             string[] names = { "Idle", "Poisoned", "Boosted", "Downed", "Flag" };
             for (int i = 0; i < faces.Length; i++) faces[i] = new Sprite { name = names[i] };
             Set(frame, "reactionSprites", faces);
+            portrait.sprite = faces[0];   // the prefab shows the Idle face
             return frame;
         }
 

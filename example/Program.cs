@@ -25,13 +25,25 @@ namespace AIGame.Example
   --seed N                   random seed (default 1)
   --menu ACTION              done on the start menu before Start is clicked (repeatable)
   --at T:ACTION              done T seconds into the match (repeatable)
-ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:NAME
-  K a KeyCode (O, I, C, Z, Q, E, W, Space, Mouse0 ...); METHOD a public UIManager or GameManager
+ACTION: key:K | hold:K:SECONDS | mouse:DX:DY | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:NAME
+  mouse:DX:DY moves the mouse by DX, DY in one frame (while the cursor is locked, 2 degrees a unit;
+  DY up); K a KeyCode (O, I, C, Z, Q, E, W, Space, Mouse0 ...); METHOD a public UIManager or GameManager
   method (ShowSettingsMenu, HideSettingsMenu, ShowKeybindsMenu, SpawnPlayer:true ...); FIELD one of
   UnlockTime, ControlTime, CaptureBonus, MatchTimeLimit, AgentsPerTeam; NAME one of VisionCones,
   Names, Crosshair, Immortal.";
 
         public static int Main(string[] args)
+        {
+            try { return Play(args); }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+            {
+                Console.WriteLine(e.Message);
+                Console.WriteLine(Usage);
+                return 2;
+            }
+        }
+
+        static int Play(string[] args)
         {
             string red = "Sample", blue = "Sample", agents = "3";
             float seconds = 400f;
@@ -52,9 +64,11 @@ ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:
                     case "--at":
                         var at = Next();
                         int colon = at.IndexOf(':');
+                        if (colon < 0) throw new ArgumentException("--at needs T:ACTION, not " + at);
                         timed.Add((float.Parse(at.Substring(0, colon), CultureInfo.InvariantCulture), at.Substring(colon + 1)));
                         break;
-                    default: Console.WriteLine(Usage); return args[i] == "--help" ? 0 : 2;
+                    case "--help": Console.WriteLine(Usage); return 0;
+                    default: throw new ArgumentException("unknown option " + args[i]);
                 }
             }
 
@@ -119,15 +133,19 @@ ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:
                     Host.Press(Key(parts[1]));
                     held.Add((Key(parts[1]), Time.time + float.Parse(parts[2], CultureInfo.InvariantCulture)));
                     break;
+                case "mouse":
+                    Host.MoveMouse(float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture));
+                    Host.Step(Dt);
+                    break;
                 case "click":
                     Click(arena, parts[1], parts.Length > 2 ? parts[2] : null);
                     break;
                 case "type":
                     var kv = parts[1].Split('=');
-                    ((TMP_InputField)typeof(Arena).GetField(kv[0]).GetValue(arena)).text = kv[1];
+                    ((TMP_InputField)Field(arena, kv[0])).text = kv[1];
                     break;
                 case "toggle":
-                    var toggle = (Toggle)typeof(Arena).GetField(parts[1]).GetValue(arena);
+                    var toggle = (Toggle)Field(arena, parts[1]);
                     toggle.isOn = !toggle.isOn;
                     Click(arena, parts[1] == "Immortal" ? "ToggleImmortality" : "Toggle" + parts[1], null);
                     break;
@@ -140,7 +158,8 @@ ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:
         public static string View(Arena arena)
         {
             var follow = arena.MainCamera.GetComponent<FollowCamera>();
-            string camera = follow.enabled && follow.target != null ? "camera follows " + follow.target.name : "camera flies free";
+            string camera = (follow.enabled && follow.target != null ? "camera follows " + follow.target.name : "camera flies free") +
+                $" looking {arena.MainCamera.transform.forward}";
             var dummies = BaseAI.All.OfType<Dummy>()
                 .Select(d => $"{d.MyDetectable.TeamID} dummy{(d.IsAlive ? "" : " (down)")} at {d.transform.position}");
             var player = UnityEngine.Object.FindAnyObjectByType<Player>();
@@ -151,6 +170,9 @@ ACTION: key:K | hold:K:SECONDS | click:METHOD[:ARG] | type:FIELD=VALUE | toggle:
             string menu = arena.InGameMenu.gameObject.activeSelf ? " | in-game menu open" : "";
             return camera + menu + (dummies.Any() ? " | " + string.Join(", ", dummies) : "") + you;
         }
+
+        static object Field(Arena arena, string name) =>
+            typeof(Arena).GetField(name)?.GetValue(arena) ?? throw new ArgumentException("no field " + name);
 
         static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
