@@ -93,9 +93,7 @@ namespace UnityEngine
             Engine.pendingDestroy.RemoveAll(p => p.at <= Engine.time + 1e-9);
             foreach (var (obj, _) in due) Engine.DestroyNow(obj);
 
-            Input.down.Clear();
-            Input.up.Clear();
-            Input.mouseX = Input.mouseY = 0f;
+            Input.EndFrame();
         }
 
         static bool Running(MonoBehaviour mb) =>
@@ -117,8 +115,8 @@ namespace UnityEngine
             Engine.time = 0;
             Engine.frameCount = 0;
             Engine.deltaTime = 0;
-            Input.held.Clear(); Input.down.Clear(); Input.up.Clear();
-            Input.mouseX = Input.mouseY = 0f;
+            Input.held.Clear();
+            Input.EndFrame();
             Resources.registry.Clear();
             Physics.Reset();
             Cursor.visible = true;

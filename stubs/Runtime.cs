@@ -27,6 +27,14 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         internal static float mouseX, mouseY;
 
+        // What lasts one frame: keys gone down or up, and the mouse's movement.
+        internal static void EndFrame()
+        {
+            down.Clear();
+            up.Clear();
+            mouseX = mouseY = 0f;
+        }
+
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetMouseButton(int b) => held.Contains(KeyCode.Mouse0 + b);
