@@ -61,7 +61,7 @@ namespace AIGame.Core
         private int visionMeshSegments = 10;
 
         // How long before you can throw again
-        private float reloadTime = 5f;
+        private float reloadTime = 3f;
         // In order to throw you must first windup
         // during the windup you can be hit
         private float windupTime = 2f;
@@ -473,11 +473,11 @@ namespace AIGame.Core
             if (visionConeObject != null)
             {
                 // Reuse an existing MeshFilter or add one if missing
-                _visionMF = visionConeObject.GetComponent<MeshFilter>() ??
+                _visionMF = visionConeObject.TryGetComponent(out MeshFilter filter) ? filter :
                             visionConeObject.AddComponent<MeshFilter>();
 
                 // Reuse the MeshRenderer and make a private material instance
-                _visionRenderer = visionConeObject.GetComponent<MeshRenderer>() ??
+                _visionRenderer = visionConeObject.TryGetComponent(out MeshRenderer meshRenderer) ? meshRenderer :
                                   visionConeObject.AddComponent<MeshRenderer>();
                 // Copying the shared material keeps cone changes from reaching other agents or the
                 // asset.
@@ -663,9 +663,9 @@ namespace AIGame.Core
                 // Cost is the ceiling of the requested value, so 0.2 costs 1 point and 2.5 costs
                 // 3; the stat still grows by the raw value, not by the cost.
                 int cost = Mathf.CeilToInt(value);
-                // The budget check runs before any stat changes, so a rejected call leaves both
-                // the points and the stats as they were.
-                if (allocatedPoints + cost > maxStatPoints)
+                // The budget check, which also refuses a negative value, runs before any stat
+                // changes, so a rejected call leaves both the points and the stats as they were.
+                if (value < 0 || allocatedPoints + cost > maxStatPoints)
                 {
                     Debug.LogError(
                         $"[{name}] CHEAT ATTEMPT: Stat allocation failed: " +

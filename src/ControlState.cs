@@ -19,8 +19,10 @@ namespace AIGame.Core
 
         internal override void Enable()
         {
-            // Whoever is on the point when this is enabled becomes the holder.
-            cp.LastControl = cp.CurrentTeam;
+            // Whoever is on the point when this is enabled becomes the holder; an empty point
+            // keeps the holder it had.
+            if (cp.CurrentTeam != Team.None)
+                cp.LastControl = cp.CurrentTeam;
             cp.SetTeamColor(cp.LastControl);
 
             cp.ShowProgress();

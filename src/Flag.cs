@@ -191,9 +191,9 @@ namespace AIGame.Core
 
             SetCondition(FlagCondition.Dropped);
 
-            CaptureTheFlag.Instance.OnFlagDropped(TeamID);
-
-            CaptureTheFlag.Instance.OnFlagDropped(TeamID);
+            // Reported once: the second call, from Dropped.Enter, finds the flag already dropped.
+            if (CurrentStatus != FlagStatus.Dropped)
+                CaptureTheFlag.Instance.OnFlagDropped(TeamID);
 
             CurrentStatus = FlagStatus.Dropped;
         }

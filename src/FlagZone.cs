@@ -27,7 +27,6 @@ namespace AIGame.Core
             {
                 if (carrier.HasFlag && carrier.MyDetectable.TeamID == teamID)
                 {
-                    hasFlag = false;
                     carrier.FlagCaptured();
                     break;
                 }

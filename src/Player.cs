@@ -102,7 +102,7 @@ namespace AIGame.Core
                 return;
             }
 
-            if (Input.GetKeyDown(KeyCode.P))
+            if (Input.GetKeyDown(KeyCode.P) && IsAlive)
             {
                 ragdoll.Enable();
                 OnDeath(Vector3.zero);
@@ -110,8 +110,8 @@ namespace AIGame.Core
             if (Input.GetKeyDown(KeyCode.E) && TryConsumePowerup(powerUpID))
                 powerUpID = -1;
 
-            // Input for ragdoll and powerups above is still handled before the game starts or
-            // while knocked out; movement below is not.
+            // Input for ragdoll and powerups above is still handled before the game starts, and
+            // for powerups while knocked out; movement below is not.
             if (!GameManager.Instance.GameStarted || !IsAlive) return;
 
             Dodge();

@@ -98,13 +98,13 @@ class SpectatorManager : MonoBehaviour
 
     void PreviousAgent()
     {
-        if (currentAgent != null)
-        {
-            currentAgent.OnEndSpectate();
-        }
-
         if (FollowCam.enabled && Spectating && BaseAI.All != null && BaseAI.All.Count > 0)
         {
+            if (currentAgent != null)
+            {
+                currentAgent.OnEndSpectate();
+            }
+
             // Adding the count before the modulo keeps the result non-negative, e.g. with 4 agents
             // index 0 goes to 3.
             spectatorIndex = (spectatorIndex - 1 + BaseAI.All.Count) % BaseAI.All.Count;

@@ -78,6 +78,39 @@ namespace AIGame.Tests
         }
 
         [Fact]
+        public void ACarrierWaitingInItsZoneScoresWhenItsOwnFlagIsReturnedAndTheZoneGoesOnScoring()
+        {
+            using var game = new Game(("UnlockTime", 1f), ("ControlTime", 100f));
+            game.Start("Puppet", "Puppet", 2);
+            var arena = game.Arena;
+            var red = game.Team<PuppetAI>(Team.Red);
+            var blue = game.Team<PuppetAI>(Team.Blue);
+            Game.Place(blue[1], new Vector3(0, 0, 45), Vector3.forward);
+            Game.Run(1.1f);
+            Vector3 redHome = arena.RedFlag.transform.position;
+            Game.Place(red[0], arena.BlueFlag.transform.position, Vector3.forward);
+            Game.Place(blue[0], redHome, Vector3.forward);
+            Game.Run(6f);
+            Game.Place(red[0], redHome, Vector3.forward);
+            Game.Place(blue[0], new Vector3(0, 0, -10), Vector3.back);
+            Game.Run(0.1f);
+            Assert.True(red[0].Carrier.HasFlag);
+
+            game.HitWithBall(blue[0], red[1]);
+            Game.Place(red[1], arena.RedFlag.transform.position, Vector3.forward);
+            Game.Run(6f);
+            Assert.Equal(redHome, arena.RedFlag.transform.position);
+            Assert.False(red[0].Carrier.HasFlag);
+            Assert.Equal(1, game.Manager.FlagCaptureCounts[Team.Red]);
+
+            Game.Place(red[0], arena.BlueFlag.transform.position, Vector3.forward);
+            Game.Run(6f);
+            Game.Place(red[0], redHome, Vector3.forward);
+            Game.Run(0.1f);
+            Assert.Equal(2, game.Manager.FlagCaptureCounts[Team.Red]);
+        }
+
+        [Fact]
         public void AFlagTouchingTheKillVolumeGoesHome()
         {
             using var game = new Game(("UnlockTime", 1f));

@@ -59,16 +59,25 @@ namespace AIGame.Tests
             Assert.False(red.IsReloading);
         }
 
+        /// <summary>
+        /// Red stands alone on the point until it holds it, while blue waits away; hands back where.
+        /// </summary>
+        static Vector3 RedTakesThePoint(PuppetAI red, PuppetAI blue)
+        {
+            Vector3 away = new Vector3(0, 0, 20);
+            Game.Place(blue, away, Vector3.forward);
+            Game.Place(red, Vector3.zero, Vector3.forward);
+            Game.Run(6f);
+            return away;
+        }
+
         [Fact]
         public void ARivalFlipsTheHeldPointALeavingRivalDepletesAndAContestedFinishGoesToOvertime()
         {
             using var game = new Game(("UnlockTime", 0.5f), ("ControlTime", 8f));
             var (red, blue) = game.Duel();
             var cp = game.Arena.ControlPoint;
-            Vector3 away = new Vector3(0, 0, 20);
-            Game.Place(blue, away, Vector3.forward);
-            Game.Place(red, Vector3.zero, Vector3.forward);
-            Game.Run(6f);
+            Vector3 away = RedTakesThePoint(red, blue);
             Assert.True(cp.States[CPState.Controlled].Enabled);
 
             Game.Place(red, away + Vector3.right * 3, Vector3.forward);
@@ -92,6 +101,27 @@ namespace AIGame.Tests
             Assert.True(game.Manager.GameStarted);
             Game.Place(blue, away, Vector3.forward);
             Game.Run(6f, () => !game.Manager.GameStarted);
+            Assert.False(game.Manager.GameStarted);
+            Assert.Equal(Team.Red, cp.WinningTeam);
+        }
+
+        [Fact]
+        public void ARivalLeavingAFlipInOvertimeHandsThePointBackToItsHolderWhoWins()
+        {
+            using var game = new Game(("UnlockTime", 0.5f), ("ControlTime", 3f));
+            var (red, blue) = game.Duel();
+            var cp = game.Arena.ControlPoint;
+            Vector3 away = RedTakesThePoint(red, blue);
+            Game.Place(blue, Vector3.right, Vector3.forward);
+            Game.Run(4f, () => cp.OTActive);
+            Assert.True(cp.OTActive);
+
+            Game.Place(red, away + Vector3.right * 3, Vector3.forward);
+            Game.Run(1f);
+            Assert.True(cp.States[CPState.Flipping].Enabled);
+            Game.Place(blue, away, Vector3.forward);
+            Game.Run(4f, () => !game.Manager.GameStarted);
+            Assert.Equal(Team.Red, cp.LastControl);
             Assert.False(game.Manager.GameStarted);
             Assert.Equal(Team.Red, cp.WinningTeam);
         }

@@ -15,6 +15,7 @@ namespace AIGame.Tests
         protected override void ConfigureStats()
         {
             Allocations.Add(AllocateStat(StatType.Speed, 2.5f));         // costs 3
+            Allocations.Add(AllocateStat(StatType.DodgeCooldown, -5f));  // negative: refused
             Allocations.Add(AllocateStat(StatType.VisionRange, 10f));    // 13
             Allocations.Add(AllocateStat(StatType.ProjectileRange, 7.2f)); // 21: refused
             Allocations.Add(AllocateStat(StatType.ReloadSpeed, 7f));     // 20
@@ -53,7 +54,7 @@ namespace AIGame.Tests
             game.Start("Student", "NONE", 1);
             var ai = game.Team<StudentAI>(AIGame.Core.Team.Red)[0];
 
-            Assert.Equal(new[] { true, true, false, true, false, false }, StudentAI.Allocations);
+            Assert.Equal(new[] { true, false, true, false, true, false, false }, StudentAI.Allocations);
             Assert.Equal(3.5f, ai.NavMeshAgent.speed, 3);
             Assert.Equal(101f, ai.VisionRange, 3);
             Assert.Equal(1f, ai.ProjectileRange, 3);
