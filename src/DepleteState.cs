@@ -68,7 +68,7 @@ namespace AIGame.Core
                 float dt = UnityEngine.Time.deltaTime;
 
                 // rate per second = 100 / CaptureTime
-                float denom = UnityEngine.Mathf.Max(0.0001f, (float)cp.CaptureTime);
+                float denom = UnityEngine.Mathf.Max(0.0001f, cp.CaptureTime);
                 // Drains at the same rate Flipping fills, so a bar at 50 with CaptureTime 10
                 // empties in 5 seconds.
                 float ratePerSecond = 100f / denom;

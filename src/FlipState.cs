@@ -45,7 +45,7 @@ namespace AIGame.Core
                 float dt = UnityEngine.Time.deltaTime;
 
                 // 100 units of progress to complete => rate per second = 100 / CaptureTime
-                float denom = UnityEngine.Mathf.Max(0.0001f, (float)cp.CaptureTime);
+                float denom = UnityEngine.Mathf.Max(0.0001f, cp.CaptureTime);
                 float ratePerSecond = 100f / denom;
 
                 // Apply this frame’s delta

@@ -115,10 +115,9 @@ namespace AIGame.Core
                 // Example: 1000 blades with a multiplier of 10 stop after 10000 tries.
                 if (TrySamplePoint(out Vector3 p))
                 {
-                    var m = CreateMatrix(p);
                     // grassSpawned is both the write index and the instance count passed to
                     // DrawMeshInstanced, so only the filled prefix of the array is drawn.
-                    grassMatrices[grassSpawned++] = m;
+                    grassMatrices[grassSpawned++] = CreateMatrix(p);
                 }
             }
             if (grassSpawned < grassCount)
@@ -132,8 +131,7 @@ namespace AIGame.Core
                 attempts++;
                 if (TrySamplePoint(out Vector3 p))
                 {
-                    var m = CreateMatrix(p);
-                    flowerMatrices[flowerSpawned++] = m;
+                    flowerMatrices[flowerSpawned++] = CreateMatrix(p);
                 }
             }
             if (flowerSpawned < flowerCount)

@@ -282,7 +282,7 @@ namespace AIGame.Core
 
             Quaternion spawnRotation = Quaternion.LookRotation(toCam.normalized, Vector3.up);
 
-            GameObject dummy = Instantiate(dummyPrefab, spawnPosition, spawnRotation);
+            Instantiate(dummyPrefab, spawnPosition, spawnRotation);
         }
 
         internal void ShowWinner()
@@ -430,8 +430,7 @@ namespace AIGame.Core
                     // If the target is the ball, handle it as a special case
                     if (target.Type == DetectableType.Ball)
                     {
-                        bool canSeee = agent.CanSeeTarget(target);
-                        agent.OnVisionCheck(target, canSeee);
+                        agent.OnVisionCheck(target, agent.CanSeeTarget(target));
                         continue;
                     }
                     // Destroyed targets can't be seen
