@@ -400,10 +400,10 @@ namespace AIGame.Core
             {
                 ball = ballTrans.gameObject;
             }
-            Transform vts = transform.Find("VisionCone");
-            if (vts != null)
+            Transform visionConeTransform = transform.Find("VisionCone");
+            if (visionConeTransform != null)
             {
-                visionConeObject = vts.gameObject;
+                visionConeObject = visionConeTransform.gameObject;
             }
             firePoint = GetComponentsInChildren<Transform>(true)
                 .FirstOrDefault(t => t.name == "FirePoint");
@@ -635,11 +635,11 @@ namespace AIGame.Core
             // static list, and after the list runs out every agent gets "Player". The list is not
             // refilled between matches in the same domain.
             int randomIndex = UnityEngine.Random.Range(0, Names.Count);
-            string k = Names[randomIndex];
+            string selectedName = Names[randomIndex];
             // Swap position with the last element as an optimization to remove  item
             Names[randomIndex] = Names[lastIndex];
             Names.RemoveAt(lastIndex);
-            return k;
+            return selectedName;
         }
 
         /// <summary>
@@ -907,8 +907,8 @@ namespace AIGame.Core
             visionConeObject.transform.localScale = Vector3.one;
             // Dividing by the parent's X scale keeps the mesh at world size, assuming the agent is
             // scaled the same on every axis.
-            float k = 1f / transform.lossyScale.x;
-            visionConeObject.transform.localScale *= k;
+            float inverseParentScale = 1f / transform.lossyScale.x;
+            visionConeObject.transform.localScale *= inverseParentScale;
 
             // Update shader radius for your outline/fade using a property block
             _visionRenderer.GetPropertyBlock(_propBlock);

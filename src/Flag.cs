@@ -225,10 +225,10 @@ namespace AIGame.Core
         /// StartPos moves with the zone, so Depleting measures "on base" against the new zone
         /// position.
         /// </summary>
-        internal void PlaceInZone(Vector3 postion)
+        internal void PlaceInZone(Vector3 position)
         {
-            transform.position = postion;
-            StartPos = postion;
+            transform.position = position;
+            StartPos = position;
             transform.rotation = new Quaternion(0, 0, 0, 1);
         }
 

@@ -119,9 +119,9 @@ namespace AIGame.Core
 
                 if (!keepStill && gentleToss > 0f)
                 {
-                    Vector3 ff = (Vector3.ProjectOnPlane(transform.forward, Vector3.up)
-                                  .normalized) * gentleToss + Vector3.up * (gentleToss * 0.2f);
-                    rb.AddForce(ff, ForceMode.VelocityChange);   // one tiny impulse, ignores mass
+                    Vector3 toss = (Vector3.ProjectOnPlane(transform.forward, Vector3.up)
+                                    .normalized) * gentleToss + Vector3.up * (gentleToss * 0.2f);
+                    rb.AddForce(toss, ForceMode.VelocityChange);   // one tiny impulse, ignores mass
                 }
 
                 // d) let it leave the carrier without friction before re-enabling collision

@@ -594,7 +594,7 @@ namespace AIGame.Core
             flagCarrier.DropFlag(false, 0.3f, 0.25f);
         }
 
-        internal override void Respawn(Vector3 s)
+        internal override void Respawn(Vector3 spawnPosition)
         {
             // The guard makes repeated respawn calls harmless while the player is already alive.
             if (!IsAlive)
