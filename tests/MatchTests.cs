@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AIGame.Tests
 {
-    // Jobs 1, 4, 5, 6 and 7: the start menu, perception, movement, the throw and the control point.
+    // The start menu, perception, movement, the throw and the control point.
     public class MatchTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AIGame.Tests
 {
-    // Jobs 8, 9 and 10: capture the flag, the match timer and the power-ups.
+    // Capture the flag, the match timer and the power-ups.
     public class ObjectiveTests
     {
         static bool InZone(Flag flag, FlagZone[] zones) =>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AIGame.Tests
 {
-    // Jobs 11 to 14: settings, menus, spectating and dummies, as a person does them.
+    // Settings, menus, spectating and dummies, as a person does them.
     public class PersonTests
     {
         [Fact]

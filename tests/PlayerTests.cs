@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AIGame.Tests
 {
-    // Job 15: a person plays in the match.
+    // A person plays in the match.
     public class PlayerTests
     {
         static Player Spawn(Game game, bool red)

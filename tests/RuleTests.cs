@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AIGame.Tests
 {
-    // The rules that the jobs rest on: perception, throwing, the control point and the flags.
+    // The rules that the game rests on: perception, throwing, the control point and the flags.
     public class RuleTests
     {
         [Fact]

@@ -27,7 +27,7 @@ namespace AIGame.Tests
         protected override Type[] GetAgentTypes() => new[] { typeof(AlphaAI), typeof(string) };
     }
 
-    // Job 2: starting a match spawns each chosen factory's team.
+    // Starting a match spawns each chosen factory's team.
     public class SpawnTests
     {
         [Fact]

@@ -41,7 +41,7 @@ namespace AIGame.Tests
         protected override Type[] GetAgentTypes() => new[] { typeof(StudentAI) };
     }
 
-    // Job 3: the student AI's stat budget, its start and its decisions.
+    // The student AI's stat budget, its start and its decisions.
     public class StudentAITests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AIGame.Tests
 {
-    // Jobs 16 and 17: portraits, name tags and the visual helpers.
+    // Portraits, name tags and the visual helpers.
     public class ViewTests
     {
         [Fact]
