@@ -1,6 +1,6 @@
 // The example's stand-in for the game's Unity scene and prefabs: the plainest arena that lets every
-// part of the game run. Each object holds only the components and serialised fields that the game's code reads,
-// set by reflection as Unity's scene loader sets them. Art is a blank placeholder.
+// part of the game run. Each object holds only the components and serialised fields that the game's
+// code reads, set by reflection as Unity's scene loader sets them. Art is a blank placeholder.
 using System;
 using System.Reflection;
 using AIGame.Core;
