@@ -1,7 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using AIGame.Core;
 using AIGame.Example;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -116,9 +117,10 @@ namespace AIGame.Tests
             Assert.Equal(1f, Frame(all[3]).localScale.x, 3);
         }
 
+        // The agent's frame as UIManager keeps it; names may repeat once the shared list runs out.
         internal static RectTransform Frame(BaseAI agent) =>
-            Object.FindAnyObjectByType<UIManager>().transform.GetComponentsInChildren<CharacterFrame>(true)
-                .First(f => f.transform.Find("Name").GetComponent<TMP_Text>().text == agent.MyName).GetComponent<RectTransform>();
+            ((Dictionary<BaseAI, CharacterFrame>)typeof(UIManager).GetField("agentFrameMap", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(Object.FindAnyObjectByType<UIManager>()))[agent].GetComponent<RectTransform>();
 
         [Fact]
         public void TheMouseTurnsTheFreeCameraThenODropsARedDummyWhereItLooksAndAKnockedOutDummyIsRemoved()
